@@ -1,6 +1,6 @@
 using Proxy.Mono.Utility.PrxLog;
 
-namespace Proxy
+namespace Proxy.Mono.Utility.PrxLog
 {
     /// <summary>
     /// Process-wide logger under the "PhServer" name; each class wraps it in a lazily created

@@ -47,14 +47,15 @@ namespace Proxy.Mono.Common.PrxClipboard
         public Guid ID { get; set; }
 
         /// <summary>
-        /// The peer is first told through ctlFnOnDrawHostClipboard. The client clipboard is fetched
-        /// only if that call succeeds, and its result is returned.
+        /// The peer first captures its clipboard through clsFnCaptureLocalClipboard, the counterpart
+        /// of PutClipboard. The client clipboard is fetched only if that call succeeds, and its
+        /// result is returned.
         /// </summary>
         public async Task<int>  GetClipboard()
         {
             int hr = HRESULT.S_OK;
 
-            if (HRESULT.SUCCEEDED(hr = await new RpcClient(this, (uint)RpcCommandFunctions.ctlFnOnDrawHostClipboard).InvokeAsync().ConfigureAwait(false)))
+            if (HRESULT.SUCCEEDED(hr = await new RpcClient(this, (uint)RpcCommandFunctions.clsFnCaptureLocalClipboard).InvokeAsync().ConfigureAwait(false)))
             {
                 hr = await ClipboardServer.Instance.ClipboardServices.GetClientClipboard(this);
             }
@@ -65,7 +66,7 @@ namespace Proxy.Mono.Common.PrxClipboard
         {
             int hr = HRESULT.S_OK;
 
-            if (HRESULT.SUCCEEDED(hr = await new RpcClient(this, (uint)RpcCommandFunctions.ctlFnOnDrawHostClipboard).InvokeAsync().ConfigureAwait(false)))
+            if (HRESULT.SUCCEEDED(hr = await new RpcClient(this, (uint)RpcCommandFunctions.clsFnCaptureLocalClipboard).InvokeAsync().ConfigureAwait(false)))
             {
                 hr = await clpService.GetClientClipboard(this);
             }

@@ -29,6 +29,15 @@ namespace Proxy.Mono.Common.PrxClipboard
 		private RpcDirectory rpcdirectory = new RpcDirectory();
 		private PrxCriticalSection thisLock_ = new PrxCriticalSection();
 
+		/// <summary>
+		/// The dispatch numbers on which a connection receives RPCs and data-exchange requests.
+		/// </summary>
+		public enum MessageDispatches
+		{
+			RpcServerCommand = RpcClient.Dispatch,
+			DataExchangeCommand = DbClient.Dispatch
+		}
+
 		private ClipboardServer()
 		{
         }
