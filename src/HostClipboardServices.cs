@@ -66,8 +66,8 @@ namespace Proxy
             foreach (var item in clipboard_.ReadAll())
             {
                 string name = item.Key;
-                int index = -1;
                 int dot = name.LastIndexOf('.');
+                int index;
                 if (dot > 0 && int.TryParse(name.Substring(dot + 1), out index))
                 {
                     name = name.Substring(0, dot);

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Proxy;
 using Proxy.Mono.Common.PrxClipboard;
 using Proxy.Mono.Transport.MsgServer;
 using Proxy.Mono.Transport.PrxNetClient;
@@ -24,6 +25,10 @@ namespace PhServer.Tests
                 Assert.True(host.Connect("rev-cCL", null).IsServer);
                 Assert.NotEqual(0, new ClipboardMessageServer().Connect(TransportProtocols.Tcp, "127.0.0.1", host.Port, "other", null));
             }
+
+            TransportProtocols protocol;
+            int port;
+            Assert.False(new HostClipboardServices(new Settings(new[] { "port=", "clipboard=" + Path.GetTempPath() })).GetClipboardProtocol(out protocol, out port));
 
             TcpListener taken = new TcpListener(IPAddress.Any, Host.FreePort());
             taken.Start();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -103,7 +104,7 @@ namespace PhServer.Tests
 
         public static bool Same(string file, string other)
         {
-            return File.Exists(file) && File.Exists(other) && File.ReadAllText(file) == File.ReadAllText(other);
+            return File.Exists(file) && File.Exists(other) && File.ReadAllBytes(file).SequenceEqual(File.ReadAllBytes(other));
         }
 
         public void Dispose()
