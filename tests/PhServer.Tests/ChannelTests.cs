@@ -82,6 +82,10 @@ namespace PhServer.Tests
             using (Host host = new Host())
             {
                 ClipboardMessageServer peer = host.Connect("sCL", "viewer");
+                // A registered name with no data object fails in EnumStart, not before.
+                IMsgSrvDataset dataset = ClipboardDataDataset.Factory("49153\\FileContents\\0", peer);
+                Assert.Equal(unchecked((int)0x80004005), dataset.EnumStart(null));
+                Assert.Equal(0, dataset.EnumEnd());
                 Assert.Equal(0, Host.Rpc(peer, Capture));
 
                 Host.Query(peer, "data", "5\\\\-1", unchecked((int)0x80004005));

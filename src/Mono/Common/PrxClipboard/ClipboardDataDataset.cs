@@ -45,12 +45,13 @@ namespace Proxy.Mono.Common.PrxClipboard
             uint.TryParse(fields[0], out cf_);
 
             // A name is used only for format numbers above 0xC000 with a non-empty second field.
-            // The number is then replaced by the value RegisterFormat returns for that name.
+            // The number is then replaced by the value RegisterFormat returns for that name; with
+            // no data object it stays, and EnumStart fails.
             if (cf_ > 0xC000 &&
                 fields.Count() > 1 && fields[1].Length > 0)
             {
                 formatname_ = fields[1];
-                cf_ = GetDataObject().RegisterFormat(formatname_);
+                cf_ = GetDataObject()?.RegisterFormat(formatname_) ?? cf_;
             }
 
             if (fields.Count() > 2)
@@ -198,8 +199,8 @@ namespace Proxy.Mono.Common.PrxClipboard
         public int EnumEnd()
         {
             // Only the "FileContents" path opened a data enumeration, so only it calls
-            // EndEnumData.
-            if(formatname_ == "FileContents")
+            // EndEnumData, and only when EnumStart found a data object.
+            if(formatname_ == "FileContents" && dataobject_ != null)
             {
                 dataobject_.EndEnumData();
                 next_ = 0;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Proxy.Mono.Utility.PrxCom;
 using Proxy.Mono.Utility.PrxLog;
 using Proxy.Mono.Transport.MsgServer;
@@ -29,7 +30,7 @@ namespace Proxy.Mono.Common.PrxClipboard
         }
 
         /// <summary>
-        /// Created on first access without taking a lock.
+        /// Created on first access; of two threads that race there, both get the one stored first.
         /// </summary>
         public static ClipboardMessageServerManager Instance
         {
@@ -37,7 +38,7 @@ namespace Proxy.Mono.Common.PrxClipboard
             {
                 if (instance == null)
                 {
-                    instance = new ClipboardMessageServerManager();
+                    Interlocked.CompareExchange(ref instance, new ClipboardMessageServerManager(), null);
                 }
                 return instance;
             }

@@ -104,34 +104,53 @@ namespace Proxy.Mono.Common.PrxClipboard
         #region private methods
         async private Task<int> CaptureLocalClipboard(ClipboardMessageServer clsmsgserver)
         {
-            clsmsgserver.DataObject = await ClipboardServer.Instance.ClipboardServices.CaptureLocalClipboard().ConfigureAwait(false);
+            int hr = HRESULT.S_OK;
+            try
+            {
+                clsmsgserver.DataObject = await ClipboardServer.Instance.ClipboardServices.CaptureLocalClipboard().ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                // A capture that throws is answered with E_FAIL.
+                Log.WriteException(0x120000UL, e);
+                hr = unchecked((int)0x80004005);
+            }
 
             clsmsgserver.DataObjectUsesMessageServer = false;
 
             // A zero ID means no reply is pending. The reply is sent once and the ID cleared.
             if (clsmsgserver.CurrentMessageID != 0)
             {
-                RpcServer.Reply(HRESULT.S_OK, clsmsgserver.CurrentMessageID, clsmsgserver);
+                RpcServer.Reply(hr, clsmsgserver.CurrentMessageID, clsmsgserver);
                 clsmsgserver.CurrentMessageID = 0;
             }
 
-            return HRESULT.S_OK;
+            return hr;
         }
         /// <summary>
         /// Replies to the stored request only after the fetch has completed; the fetch result
-        /// itself is not checked.
+        /// itself is not checked, but a fetch that throws is answered with E_FAIL.
         /// </summary>
         async private Task<int> GetClientClipboard(ClipboardMessageServer clsmsgserver)
         {
-            await ClipboardServer.Instance.ClipboardServices.GetClientClipboard(clsmsgserver).ConfigureAwait(false);
+            int hr = HRESULT.S_OK;
+            try
+            {
+                await ClipboardServer.Instance.ClipboardServices.GetClientClipboard(clsmsgserver).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                Log.WriteException(0x120000UL, e);
+                hr = unchecked((int)0x80004005);
+            }
 
             if (clsmsgserver.CurrentMessageID != 0)
             {
-                RpcServer.Reply(HRESULT.S_OK, clsmsgserver.CurrentMessageID, clsmsgserver);
+                RpcServer.Reply(hr, clsmsgserver.CurrentMessageID, clsmsgserver);
                 clsmsgserver.CurrentMessageID = 0;
             }
 
-            return HRESULT.S_OK;
+            return hr;
         }
 
         InstanceLogger Log

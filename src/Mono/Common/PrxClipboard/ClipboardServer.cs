@@ -100,7 +100,8 @@ namespace Proxy.Mono.Common.PrxClipboard
 		{
 			using (SimpleLock lck = new SimpleLock(ref thisLock_, true))
 			{
-				if (running_)
+				// A listener still set means a Stop is between its two locked sections.
+				if (running_ || listener != null)
 				{
 					Log.WriteError(LogClipboard, "Start already running!");
 					return;
