@@ -1,5 +1,3 @@
-using Proxy.Mono.Utility.PrxLog;
-
 namespace Proxy.Mono.Utility.PrxLog
 {
     /// <summary>
@@ -8,6 +6,6 @@ namespace Proxy.Mono.Utility.PrxLog
     /// </summary>
     static class Debug
     {
-        public static Proxy.Mono.Utility.PrxLog.Logger Log = new Logger("PhServer");
+        public static Logger Log = new Logger("PhServer");
     }
 }
