@@ -35,11 +35,9 @@ namespace Proxy.Mono.Common.PrxClipboard
             this.m_table = table;
             this.m_replyTarget = replyTarget;
 
-            char[] chTable = { '\\' };
-
             // The table is split on backslashes: fields[0] is the format number, fields[1] the
             // format name and fields[2] the index.
-            var fields = table.Split(chTable);
+            var fields = table.Split('\\');
 
             // If fields[0] does not parse, cf_ is left at 0.
             uint.TryParse(fields[0], out cf_);
@@ -251,7 +249,7 @@ namespace Proxy.Mono.Common.PrxClipboard
         {
             record = new Record();
 
-            record.AddField(GetFieldIndex("data"), data_.Skip(current_).Take(chunk_).ToArray());
+            record.AddField(GetFieldIndex("data"), data.Skip(start).Take(n).ToArray());
 
             return HRESULT.S_OK;
         }

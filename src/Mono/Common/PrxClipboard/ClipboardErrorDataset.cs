@@ -70,8 +70,7 @@ namespace Proxy.Mono.Common.PrxClipboard
                 return (unchecked((int)0x80004005));
             }
 
-            int hr = dataobject_.BeginEnumErrors();
-            return hr;
+            return dataobject_.BeginEnumErrors();
         }
 
         public int EnumNext()
@@ -83,9 +82,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 
             // The data object's result is passed through unchanged, and record_ is replaced on
             // every call.
-            int hr = dataobject_.EnumNextError(out record_);
-
-            return hr;
+            return dataobject_.EnumNextError(out record_);
         }
 
         public int GetCurrent(out Record record)

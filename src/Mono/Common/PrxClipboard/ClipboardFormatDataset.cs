@@ -151,10 +151,10 @@ namespace Proxy.Mono.Common.PrxClipboard
 
             record.AddField(GetFieldIndex("format"), (int)current.format_);
             record.AddField(GetFieldIndex("formatname"), current.name_);
-            record.AddField(GetFieldIndex("aspect"), (uint)current.aspect_);
-            record.AddField(GetFieldIndex("tymed"), (uint)current.tymed_);
+            record.AddField(GetFieldIndex("aspect"), current.aspect_);
+            record.AddField(GetFieldIndex("tymed"), current.tymed_);
             record.AddField(GetFieldIndex("sizebytes"), current.size_);
-            record.AddField(GetFieldIndex("lindex"), (int)current.index_);
+            record.AddField(GetFieldIndex("lindex"), current.index_);
             return HRESULT.S_OK;
         }
         #endregion

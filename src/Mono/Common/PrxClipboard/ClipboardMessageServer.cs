@@ -27,7 +27,6 @@ namespace Proxy.Mono.Common.PrxClipboard
         /// </summary>
         public uint CurrentMessageID { get; set; }
 
-        private uint m_nCurrentMessageID;
         private PrxCriticalSection m_sec = new PrxCriticalSection();
         private bool m_bStopClipboardArmed = false;
         private InstanceLogger instanceLogger;
@@ -158,18 +157,16 @@ namespace Proxy.Mono.Common.PrxClipboard
 
         protected override void OnDisconnect()
         {
-            int hr = (unchecked((int)0x80004005));
-
             if (m_bStopClipboardArmed)
             {
                 m_bStopClipboardArmed = false;
-                hr = StopClipboard();
+                var hr = StopClipboard();
                 Log.WriteInfo(0x8000UL, 
                     @"CClipboardMessageServer::OnDisconnect attempted to call StopClipboard(), and got {0:X}", hr);
             }
-                // Unregistering always happens, armed or not. The last connection to leave
-                // switches change notifications off.
-                ClipboardMessageServerManager.Instance.UnregisterMessageServer(this);
+            // Unregistering always happens, armed or not. The last connection to leave
+            // switches change notifications off.
+            ClipboardMessageServerManager.Instance.UnregisterMessageServer(this);
         }
 
         protected override void OnViewerEnteredJoint(WireProtocolViewerEnteredJointArgs e)

@@ -25,7 +25,6 @@ namespace Proxy.Mono.Common.PrxClipboard
         public int Request(Message request, IMsgSrvReplyTarget replyTarget)
         {
             var mgr = (IMsgSrvMessageServer)replyTarget;
-            var conn = mgr.CurrentConnection;
             var clsmsgserver = (ClipboardMessageServer)(mgr);
 
             RpcCommand rpc = new RpcCommand(request);

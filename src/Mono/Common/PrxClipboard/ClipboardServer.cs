@@ -81,19 +81,16 @@ namespace Proxy.Mono.Common.PrxClipboard
 		public DbDirectory DbDirectory
 		{
 			get { return dbdirectory; }
-			private set { }
 		}
 
 		public RpcDirectory RpcDirectory
 		{
 			get { return rpcdirectory; }
-			private set { }
 		}
 
 		public ClipboardServices ClipboardServices
 		{
 			get { return clipboardservices_; }
-			private set { }
 		}
 
 		public void Start()
@@ -216,7 +213,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 		/// </summary>
 		void SignalReverseConnection(string reference);
 
-		Task<Proxy.Mono.Common.PrxDataObject.ProxyDataObject> CaptureLocalClipboard();
+		Task<ProxyDataObject> CaptureLocalClipboard();
 
 		Task<int> GetClientClipboard(ClipboardMessageServer clsmsgserver);
 
