@@ -145,12 +145,12 @@ namespace Proxy.Mono.Common.PrxClipboard
             }
         }
 
-        public ClipboardMessageServer FindControlConnectionByReference(string ID)
+        public ClipboardMessageServer FindControlConnectionByReference(string reference)
         {
             using (SimpleLock lck = new SimpleLock(ref CritSec_, true))
             {
                 // Returns null when no connection's reference matches.
-                return ServerList_.Find(s => s.CurrentConnection.Reference == ID);
+                return ServerList_.Find(s => s.CurrentConnection.Reference == reference);
             }
         }
     }

@@ -24,14 +24,14 @@ namespace Proxy.Mono.Common.PrxClipboard
         #region IMsgSrvRequestTarget
         public int Request(Message request, IMsgSrvReplyTarget replyTarget)
         {
-            var mgr = (IMsgSrvMessageServer)replyTarget;
-            var clsmsgserver = (ClipboardMessageServer)(mgr);
+            var msgserver = (IMsgSrvMessageServer)replyTarget;
+            var clsmsgserver = (ClipboardMessageServer)msgserver;
 
             RpcCommand rpc = new RpcCommand(request);
 
             // Capturing is served only on the server side and needs bit 0x40 in RightsMask;
             // otherwise an error reply is sent at once.
-            if (mgr.IsServer && rpc.Function == (uint)RpcCommandFunctions.clsFnCaptureLocalClipboard)
+            if (msgserver.IsServer && rpc.Function == (uint)RpcCommandFunctions.clsFnCaptureLocalClipboard)
             {
                 Log.WriteInfo(0x120000UL, @"Request got clsFnCaptureLocalClipboard");
 
@@ -47,7 +47,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 
                 _ = Task.Run(() => CaptureLocalClipboard(clsmsgserver));
             }
-            else if (!mgr.IsServer && rpc.Function == (uint)RpcCommandFunctions.ctlFnOnDrawHostClipboard)
+            else if (!msgserver.IsServer && rpc.Function == (uint)RpcCommandFunctions.ctlFnOnDrawHostClipboard)
             {
                 Log.WriteInfo(0x120000UL, @"Request got ctlFnOnDrawHostClipboard");
 
@@ -72,7 +72,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 
                 // Only the server side checks rights, requiring bit 0x80; the client side always
                 // serves the request.
-                if (mgr.IsServer && (clsmsgserver.RightsMask & 0x80u) == 0)
+                if (msgserver.IsServer && (clsmsgserver.RightsMask & 0x80u) == 0)
                 {
                     RpcServer.Reply(unchecked((int)0x80070005), request.ID, replyTarget);
                     return HRESULT.S_OK;
